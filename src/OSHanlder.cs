@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Mime;
 
