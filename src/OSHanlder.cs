@@ -201,9 +201,9 @@ namespace SubChan
                 cm = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"*\shell\SubChan");
                 cm.SetValue("Icon", System.Windows.Forms.Application.StartupPath + "\\SubChan.exe");
                 cm = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"*\shell\SubChan\command");
-                // The empty value name sets the key's default value, the command the shell runs,
-                // with the clicked file passed as the quoted first argument.
-                cm.SetValue("", System.Windows.Forms.Application.StartupPath + "\\SubChan.exe" + " \"%1\"");
+                // The empty value name sets the key's default value, the command the shell runs: the
+                // quoted program path, with the clicked file passed as the quoted first argument.
+                cm.SetValue("", "\"" + System.Windows.Forms.Application.StartupPath + "\\SubChan.exe\"" + " \"%1\"");
             }
         }
 
