@@ -61,7 +61,7 @@ namespace SubChan
         /// <summary>
         /// True only when the current Windows identity is in the built-in Administrators role.
         /// </summary>
-        private static bool IsRunAsAdmin()
+        internal static bool IsRunAsAdmin()
         {
             var wi = System.Security.Principal.WindowsIdentity.GetCurrent();
             var wp = new System.Security.Principal.WindowsPrincipal(wi);
