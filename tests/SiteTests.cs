@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using OpenSubtitlesHandler;
+using Xunit;
+
+namespace SubChan.Tests
+{
+    /// <summary>
+    /// Starts the stand-in server on a small library and points the sites' hosts at it.
+    /// </summary>
+    public class SiteFixture : IWebRequestCreate
+    {
+        public const string Release = "The.Matrix.1999.1080p.BluRay";
+        public readonly string Video;
+        private readonly int port;
+
+        public SiteFixture()
+        {
+            string library = NewFolder();
+            Write(library, @"english\" + Release + ".srt", @"english\The.Matrix.1999.2CD\cd1.srt", @"english\The.Matrix.1999.2CD\cd2.srt",
+                @"french\The.Matrix.1999.FR.srt", @"english\The.Matrix.1999.Cut1.srt", @"english\The.Matrix.1999.Cut2.srt",
+                @"english\The.Matrix.1999.Cut3.srt", @"english\The.Matrix.1999.Cut4.srt", @"english\The.Matrix.1999.Cut5.srt");
+            byte[] video = new byte[200000];
+            new Random(1).NextBytes(video);
+            Video = Path.Combine(library, Release + ".mkv");
+            File.WriteAllBytes(Video, video);
+
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            SiteServer.Program.Start(library, port);
+            foreach (string host in new[] { "subscene.com", "subsmax.com", "english-subtitles.org", "download.english-subtitles.org", "api.opensubtitles.org" })
+                WebRequest.RegisterPrefix("https://" + host + "/", this);
+        }
+
+        public WebRequest Create(Uri uri)
+        {
+            return WebRequest.CreateHttp("http://127.0.0.1:" + port + "/" + uri.Host + uri.PathAndQuery);
+        }
+
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
+        private static void Write(string folder, params string[] files)
+        {
+            foreach (string file in files)
+            {
+                string path = Path.Combine(folder, file.Replace('\\', Path.DirectorySeparatorChar));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, "1\n00:00:01,000 --> 00:00:02,000\n" + file + "\n");
+            }
+        }
+    }
+
+    public class SiteTests : IClassFixture<SiteFixture>
+    {
+        private readonly SiteFixture site;
+
+        public SiteTests(SiteFixture site)
+        {
+            this.site = site;
+        }
+
+        [Fact]
+        public void SubsceneListsAtMostFiveEnglishReleases()
+        {
+            Dictionary<string, string> found = new SubsceneScraper().SearchSubs("The Matrix");
+
+            Assert.Equal(5, found.Count);
+            Assert.DoesNotContain("The.Matrix.1999.FR", found.Keys);
+            Assert.StartsWith("https://subscene.com/subtitle/", found[SiteFixture.Release]);
+        }
+
+        [Fact]
+        public void SubsmaxListsSingleCdReleasesOnly()
+        {
+            Dictionary<string, string> found = new SubsmaxScraper().SearchSubs("The Matrix");
+
+            Assert.Equal(5, found.Count);
+            Assert.DoesNotContain("The.Matrix.1999.2CD", found.Keys);
+            Assert.True(found.ContainsKey(SiteFixture.Release));
+        }
+
+        [Fact]
+        public void EnglishSubtitlesListsNamesWithTheirPages()
+        {
+            Dictionary<string, string> found = new ApiCaller().SearchSubInESubtitles("The Matrix 1999 Cut1");
+
+            Assert.Equal(new[] { "The.Matrix.1999.Cut1" }, found.Keys);
+            Assert.StartsWith("https://english-subtitles.org/", found["The.Matrix.1999.Cut1"]);
+        }
+
+        [Fact]
+        public void OpenSubtitlesFindsTheVideosSubtitlesByHashAndTitle()
+        {
+            OSHanlder handler = new OSHanlder();
+            handler.Login();
+
+            MethodResponseSubtitleSearch found = (MethodResponseSubtitleSearch)handler.SearchSubs(site.Video);
+            Assert.Equal(SiteFixture.Release + ".srt", Assert.Single(found.Results).SubFileName);
+
+            TextWriter standardOutput = Console.Out;
+            StringWriter console = new StringWriter();
+            Console.SetOut(console);
+            handler.SearchOnIMDB("the matrix");
+            Console.SetOut(standardOutput);
+            Assert.Equal(SiteFixture.Release + "\n" + SiteFixture.Release + "\n", console.ToString().Replace("\r", ""));
+        }
+
+        [Theory]
+        [InlineData("Subscene")]
+        [InlineData("Subsmax")]
+        [InlineData("english-subtitles")]
+        [InlineData("OpenSubtitles")]
+        public void DownloadUnpacksTheSubtitleBesideTheVideo(string siteName)
+        {
+            string folder = SiteFixture.NewFolder();
+            string video = Path.Combine(folder, SiteFixture.Release + ".mkv");
+            BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
+            int progress = 0;
+            worker.ProgressChanged += (sender, e) => progress = e.ProgressPercentage;
+            string title = SiteFixture.Release.Replace('.', ' ');
+
+            bool done;
+            switch (siteName)
+            {
+                case "Subscene":
+                    done = new SubsceneScraper(worker).DownloadSub(new SubsceneScraper().SearchSubs(title)[SiteFixture.Release], video);
+                    break;
+                case "Subsmax":
+                    done = new SubsmaxScraper(worker).DownloadSub(new SubsmaxScraper().SearchSubs(title)[SiteFixture.Release], video);
+                    break;
+                case "english-subtitles":
+                    done = new ApiCaller(worker).DownloadSub(new ApiCaller().SearchSubInESubtitles(title)[SiteFixture.Release], video);
+                    break;
+                default:
+                    OSHanlder handler = new OSHanlder(worker);
+                    handler.Login();
+                    done = handler.DownloadSub(((MethodResponseSubtitleSearch)handler.SearchSubs(site.Video)).Results[0].ZipDownloadLink, video);
+                    break;
+            }
+
+            Assert.True(done);
+            Assert.Equal(new[] { Path.Combine(folder, SiteFixture.Release + ".srt") }, Directory.GetFiles(folder));
+            Assert.Equal(100, progress);
+        }
+
+        [Fact]
+        public void FailuresGiveEmptyResultsFalseOrNull()
+        {
+            Assert.Empty(new SubsceneScraper().SearchSubs("No Such Film"));
+            Assert.Empty(new SubsmaxScraper().SearchSubs("No Such Film"));
+            Assert.Empty(new ApiCaller().SearchSubInESubtitles("No Such Film"));
+
+            // Answers without a file name: a missing archive, page or subtitle.
+            string video = Path.Combine(SiteFixture.NewFolder(), "a.mkv");
+            BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
+            Assert.False(new SubsmaxScraper(worker).DownloadSub("https://subsmax.com/download/99", video));
+            File.Delete("err.html");
+            Assert.False(new ApiCaller(worker).DownloadSub("https://english-subtitles.org/subtitle/99", video));
+            Assert.False(new OSHanlder(worker).DownloadSub("https://api.opensubtitles.org/download/99", video));
+
+            Assert.Null(new OSHanlder().SearchSubs(Path.Combine(SiteFixture.NewFolder(), "missing.mkv")));
+        }
+    }
+}
