@@ -12,17 +12,18 @@ namespace SubChan.Tests
     /// <summary>
     /// Starts the stand-in server on a small library and points the sites' hosts at it.
     /// </summary>
-    public class SiteFixture : IWebRequestCreate
+    public class SiteFixture : IWebRequestCreate, IDisposable
     {
         public const string Release = "The.Matrix.1999.1080p.BluRay";
         public readonly string Video;
+        private readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly int port;
 
         public SiteFixture()
         {
             string library = NewFolder();
             Write(library, @"english\" + Release + ".srt", @"english\The.Matrix.1999.2CD\cd1.srt", @"english\The.Matrix.1999.2CD\cd2.srt",
-                @"french\The.Matrix.1999.FR.srt", @"english\The.Matrix.1999.Cut1.srt", @"english\The.Matrix.1999.Cut2.srt",
+                @"dutch\The.Matrix.1999.NL.srt", @"english\The.Matrix.1999.Cut1.srt", @"english\The.Matrix.1999.Cut2.srt",
                 @"english\The.Matrix.1999.Cut3.srt", @"english\The.Matrix.1999.Cut4.srt", @"english\The.Matrix.1999.Cut5.srt");
             byte[] video = new byte[200000];
             new Random(1).NextBytes(video);
@@ -43,9 +44,14 @@ namespace SubChan.Tests
             return WebRequest.CreateHttp("http://127.0.0.1:" + port + "/" + uri.Host + uri.PathAndQuery);
         }
 
-        public static string NewFolder()
+        public string NewFolder()
         {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            return Directory.CreateDirectory(Path.Combine(root, Path.GetRandomFileName())).FullName;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
         }
 
         private static void Write(string folder, params string[] files)
@@ -74,7 +80,7 @@ namespace SubChan.Tests
             Dictionary<string, string> found = new SubsceneScraper().SearchSubs("The Matrix");
 
             Assert.Equal(5, found.Count);
-            Assert.DoesNotContain("The.Matrix.1999.FR", found.Keys);
+            Assert.DoesNotContain("The.Matrix.1999.NL", found.Keys);
             Assert.StartsWith("https://subscene.com/subtitle/", found[SiteFixture.Release]);
         }
 
@@ -121,7 +127,7 @@ namespace SubChan.Tests
         [InlineData("OpenSubtitles")]
         public void DownloadUnpacksTheSubtitleBesideTheVideo(string siteName)
         {
-            string folder = SiteFixture.NewFolder();
+            string folder = site.NewFolder();
             string video = Path.Combine(folder, SiteFixture.Release + ".mkv");
             BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
             int progress = 0;
@@ -160,14 +166,14 @@ namespace SubChan.Tests
             Assert.Empty(new ApiCaller().SearchSubInESubtitles("No Such Film"));
 
             // Answers without a file name: a missing archive, page or subtitle.
-            string video = Path.Combine(SiteFixture.NewFolder(), "a.mkv");
+            string video = Path.Combine(site.NewFolder(), "a.mkv");
             BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
             Assert.False(new SubsmaxScraper(worker).DownloadSub("https://subsmax.com/download/99", video));
             File.Delete("err.html");
             Assert.False(new ApiCaller(worker).DownloadSub("https://english-subtitles.org/subtitle/99", video));
             Assert.False(new OSHanlder(worker).DownloadSub("https://api.opensubtitles.org/download/99", video));
 
-            Assert.Null(new OSHanlder().SearchSubs(Path.Combine(SiteFixture.NewFolder(), "missing.mkv")));
+            Assert.Null(new OSHanlder().SearchSubs(Path.Combine(site.NewFolder(), "missing.mkv")));
         }
     }
 }
