@@ -23,18 +23,19 @@ namespace SubChan
             };
 
             // start the parser process
-            Process process = Process.Start(psi);
-
-            // read the output of the process line by line
-            while (!process.StandardOutput.EndOfStream)
+            using (Process process = Process.Start(psi))
             {
-                // retrieve the current output line 
-                string line = process.StandardOutput.ReadLine();
-                // Only the first output line that deserializes to a non-null object is used; later
-                // lines are never read.
-                string name = GenerateName(line);
-                if (name != null)
-                    return name;
+                // read the output of the process line by line
+                while (!process.StandardOutput.EndOfStream)
+                {
+                    // retrieve the current output line 
+                    string line = process.StandardOutput.ReadLine();
+                    // Only the first output line that deserializes to a non-null object is used; later
+                    // lines are never read.
+                    string name = GenerateName(line);
+                    if (name != null)
+                        return name;
+                }
             }
 
             // return
@@ -59,7 +60,7 @@ namespace SubChan
                 string returnString = "";
                 // Generate Name
                 if (result.season != null)
-                    returnString = result.title + " " + GenerateSeasonNumber(result.season.ToString()) + GenerateEpisodeNumber(result.episode.ToString());
+                    returnString = result.title + " " + GenerateSeasonNumber(result.season.ToString()) + (result.episode != null ? GenerateEpisodeNumber(result.episode.ToString()) : "");
                 else
                     returnString = result.title;
 

@@ -31,6 +31,7 @@ namespace SubChan.Tests
 
             Assert.Equal("The Matrix", parser.ParseFileName("The.Matrix.1999.1080p.BluRay.mkv"));
             Assert.Equal("The Office S02E03", parser.ParseFileName("The.Office.S02E03.720p.HDTV.mkv"));
+            Assert.Equal("The Office S02", parser.ParseFileName("The.Office.S02.720p.HDTV.mkv"));
         }
 
         [Fact]
