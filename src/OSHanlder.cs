@@ -70,9 +70,7 @@ namespace SubChan
 
             subData.SubLangaugeID = "eng";
             subData.MovieHash = Utilities.ComputeHash(filename);
-            // int.Parse of the long length throws OverflowException for files of 2 GiB or more
-            // (above 2,147,483,647 bytes), which SearchSubs turns into a null result.
-            subData.MovieByteSize = int.Parse(fi.Length.ToString());
+            subData.MovieByteSize = fi.Length;
 
             return subData;
         }
@@ -94,7 +92,7 @@ namespace SubChan
                 {
                     // This first request only fetches the response headers to learn the file name;
                     // the body is fetched again by DownloadFile below.
-                    wc.OpenRead(link);
+                    wc.OpenRead(link).Close();
                     OSHanlderThread.ReportProgress(20);
 
 
@@ -190,6 +188,7 @@ namespace SubChan
             if (cm == null)
                 return false;
 
+            cm.Close();
             return true;
         }
 
@@ -200,11 +199,13 @@ namespace SubChan
             {
                 cm = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"*\shell\SubChan");
                 cm.SetValue("Icon", System.Windows.Forms.Application.StartupPath + "\\SubChan.exe");
+                cm.Close();
                 cm = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"*\shell\SubChan\command");
                 // The empty value name sets the key's default value, the command the shell runs: the
                 // quoted program path, with the clicked file passed as the quoted first argument.
                 cm.SetValue("", "\"" + System.Windows.Forms.Application.StartupPath + "\\SubChan.exe\"" + " \"%1\"");
             }
+            cm.Close();
         }
 
 
