@@ -50,7 +50,7 @@ namespace SubChan
                 title = title.Replace(" ", ".");
 
             HtmlWeb web = new HtmlWeb();
-            HtmlDocument doc = web.Load(subsceneRequest.Uri + title);
+            HtmlDocument doc = web.Load(subsceneRequest.Uri + Uri.EscapeDataString(title));
 
             // Scrape Site
             Dictionary<string, string> urlDicts = new Dictionary<string, string>();
@@ -68,8 +68,8 @@ namespace SubChan
                     if (urlDicts.Count != 5)
                     {
                         // Child index 1 holds the language span and index 3 the release name; a
-                        // result with fewer children throws and is skipped by the inner catch.
-                        if (titleNode.ChildNodes[1].InnerText.Replace("\n", "").Replace("\t", "").Replace("\r", "") == "English")
+                        // result with fewer children is skipped.
+                        if (titleNode.ChildNodes.Count > 1 && titleNode.ChildNodes[1].InnerText.Replace("\n", "").Replace("\t", "").Replace("\r", "") == "English")
                         {
                             try
                             {
@@ -119,12 +119,13 @@ namespace SubChan
             string[] dispositionParts = (disposition == null ? "" : disposition.ToString()).Split(new string[] { "filename=" }, StringSplitOptions.None);
             // Path.GetFileName strips any directory part of the server-supplied name, so the file
             // cannot be written outside the video's folder.
-            string returnString = dispositionParts.Length > 1 ? Path.GetFileName(dispositionParts[1]) : null;
-            // No usable file name means the response was not an attachment; the body is saved to
-            // err.html in the working directory and progress still ends at 100.
+            string returnString = dispositionParts.Length > 1 ? Path.GetFileName(dispositionParts[1].Split(';')[0].Trim(' ', '"')) : null;
+            // No usable file name means the response was not an attachment; the body, if any, is
+            // saved to err.html in the working directory and progress still ends at 100.
             if(string.IsNullOrEmpty(returnString) || returnString == "." || returnString == "..")
             {
-                File.WriteAllBytes("err.html", response.RawBytes);
+                if (response.RawBytes != null)
+                    File.WriteAllBytes("err.html", response.RawBytes);
                 SubSceneThread.ReportProgress(100);
                 return false;
             }

@@ -49,7 +49,7 @@ namespace SubChan
 
             // The address is the configured Uri, then the title, then "-english", for example Uri
             // + "the.matrix-english".
-            var HtmlDocument = HtmlWeb.Load(requestArgs.Uri+title+"-"+Language);
+            var HtmlDocument = HtmlWeb.Load(requestArgs.Uri+Uri.EscapeDataString(title)+"-"+Language);
 
             Dictionary<string, string> subs = new Dictionary<string, string>();
 
@@ -124,17 +124,18 @@ namespace SubChan
             SubsmaxThread.ReportProgress(60);
             //trick to get content disposition name
             var contentDisposition = bytes.Headers.Where(i => i.Name == "Content-Disposition").Select(i => i.Value).SingleOrDefault();
-            // For "attachment; filename=abc.zip" the second part is "abc.zip". GetFileName then
-            // drops any directory part.
+            // For "attachment; filename=\"abc.zip\"; size=1" the second part, cut at ';' and
+            // unquoted, is "abc.zip". GetFileName then drops any directory part.
             var splittedArray = (contentDisposition == null ? "" : contentDisposition.ToString()).Split(new string[] { "filename=" }, StringSplitOptions.None);
 
-            string fileName = splittedArray.Length > 1 ? Path.GetFileName(splittedArray[1]) : "";
+            string fileName = splittedArray.Length > 1 ? Path.GetFileName(splittedArray[1].Split(';')[0].Trim(' ', '"')) : "";
 
-            // When there is no file name, the response body goes to err.html in the working
-            // directory and the call reports failure.
+            // When there is no file name, the response body, if any, goes to err.html in the
+            // working directory and the call reports failure.
             if (string.IsNullOrEmpty(fileName))
             {
-                System.IO.File.WriteAllBytes("err.html", bytes.RawBytes);
+                if (bytes.RawBytes != null)
+                    System.IO.File.WriteAllBytes("err.html", bytes.RawBytes);
                 SubsmaxThread.ReportProgress(100);
                 return false;
             }

@@ -119,7 +119,7 @@ namespace SiteServer
                 Release release = find(page == "dl-user.php" ? context.Request.QueryString["id"] : page.Substring(9));
                 if (release != null && (page != "dl-user.php" || release.Name == context.Request.QueryString["sub"]))
                 {
-                    SendArchive(context, site, release);
+                    SendArchive(context, release);
                     return;
                 }
             }
@@ -200,9 +200,9 @@ namespace SiteServer
         }
 
         /// <summary>
-        /// The release's .srt files in a zip built now. The two scrapers read the file name unquoted.
+        /// The release's .srt files in a zip built now.
         /// </summary>
-        private static void SendArchive(HttpListenerContext context, string site, Release release)
+        private static void SendArchive(HttpListenerContext context, Release release)
         {
             MemoryStream zip = new MemoryStream();
             using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -211,9 +211,7 @@ namespace SiteServer
                     using (Stream entry = archive.CreateEntry(Path.GetFileName(file)).Open(), source = File.OpenRead(file))
                         source.CopyTo(entry);
             }
-            string name = release.Name + ".zip";
-            Send(context, 200, "application/zip", zip.ToArray(),
-                "attachment; filename=" + (site == "subscene.com" || site == "subsmax.com" ? name : "\"" + name + "\""));
+            Send(context, 200, "application/zip", zip.ToArray(), "attachment; filename=\"" + release.Name + ".zip\"");
         }
 
         private static void Send(HttpListenerContext context, int status, string type, byte[] body, string disposition)
