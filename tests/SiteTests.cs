@@ -118,6 +118,12 @@ namespace SubChan.Tests
             handler.SearchOnIMDB("the matrix");
             Console.SetOut(standardOutput);
             Assert.Equal(SiteFixture.Release + "\n" + SiteFixture.Release + "\n", console.ToString().Replace("\r", ""));
+
+            // A video of 2 GiB or more is searched too.
+            string large = Path.Combine(site.NewFolder(), "large.mkv");
+            using (FileStream stream = File.Create(large))
+                stream.SetLength(1L << 31);
+            Assert.NotNull(handler.SearchSubs(large));
         }
 
         [Theory]
@@ -149,7 +155,10 @@ namespace SubChan.Tests
                 default:
                     OSHanlder handler = new OSHanlder(worker);
                     handler.Login();
-                    done = handler.DownloadSub(((MethodResponseSubtitleSearch)handler.SearchSubs(site.Video)).Results[0].ZipDownloadLink, video);
+                    string link = ((MethodResponseSubtitleSearch)handler.SearchSubs(site.Video)).Results[0].ZipDownloadLink;
+                    // An earlier download leaves no connection open for the next one to wait on.
+                    Assert.True(handler.DownloadSub(link, Path.Combine(site.NewFolder(), "a.mkv")));
+                    done = handler.DownloadSub(link, video);
                     break;
             }
 
@@ -170,6 +179,8 @@ namespace SubChan.Tests
             BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
             Assert.False(new SubsmaxScraper(worker).DownloadSub("https://subsmax.com/download/99", video));
             File.Delete("err.html");
+            // A download that fails at network level.
+            Assert.False(new SubsmaxScraper(worker).DownloadSub("http://subsmax.invalid/download/1", video));
             Assert.False(new ApiCaller(worker).DownloadSub("https://english-subtitles.org/subtitle/99", video));
             Assert.False(new OSHanlder(worker).DownloadSub("https://api.opensubtitles.org/download/99", video));
 
