@@ -146,8 +146,7 @@ namespace SubChan
             ESubtitlesThread.ReportProgress(5);
             try
                 {
-                  string link = uri;
-                  var contMethodDoc = new HtmlWeb().Load(link);
+                  var contMethodDoc = new HtmlWeb().Load(uri);
                   var uriParams = new List<string>();
 
                 // get uri params 

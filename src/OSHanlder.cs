@@ -42,9 +42,7 @@ namespace SubChan
             try
             {
                 SubtitleSearchParameters subData = GenerateMovieHashData(key);
-                var subResponse = OpenSubtitles.SearchSubtitles(new List<SubtitleSearchParameters> {
-                    new SubtitleSearchParameters(subData.SubLangaugeID, subData.MovieHash, subData.MovieByteSize)
-                }.ToArray());
+                var subResponse = OpenSubtitles.SearchSubtitles(new[] { subData });
                 return subResponse;
 
             }
@@ -65,11 +63,10 @@ namespace SubChan
         {
             SubtitleSearchParameters subData = new SubtitleSearchParameters();
 
-            string filename = filepath;
-            FileInfo fi = new FileInfo(filename);
+            FileInfo fi = new FileInfo(filepath);
 
             subData.SubLangaugeID = "eng";
-            subData.MovieHash = Utilities.ComputeHash(filename);
+            subData.MovieHash = Utilities.ComputeHash(filepath);
             subData.MovieByteSize = fi.Length;
 
             return subData;
@@ -116,12 +113,11 @@ namespace SubChan
 
 
                     //extract the zipfile
-                    OSHanlder extractor = new OSHanlder();
                     // The archive is written next to the video under the server's file name,
                     // unpacked there, then deleted, so only the extracted subtitles remain; if
                     // extraction fails the archive is still deleted, since ExtractSub returns
                     // false rather than throwing.
-                    extractor.ExtractSub(Path.GetDirectoryName(path) + "\\" + filename);
+                    ExtractSub(Path.GetDirectoryName(path) + "\\" + filename);
                     File.Delete(Path.GetDirectoryName(path) + "\\" + filename);
                 }
 
@@ -147,9 +143,8 @@ namespace SubChan
         {
             try
             {
-                string zipPath = filePath;
                 string extractPath = Path.GetDirectoryName(filePath);
-                using (System.IO.Compression.ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(zipPath))
+                using (System.IO.Compression.ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(filePath))
                 {
                     //extract only subtitle file in the zip (if any)
                     foreach (System.IO.Compression.ZipArchiveEntry entry in archive.Entries.Where(currEntry => Path.GetExtension(currEntry.FullName).Contains("srt"))

@@ -62,17 +62,6 @@ namespace OpenSubtitlesHandler
 
     public class SubtitleSearchParameters
     {
-        public SubtitleSearchParameters()
-        {
-        }
-
-        public SubtitleSearchParameters(string subLanguageId, string movieHash, long movieByteSize)
-        {
-            SubLangaugeID = subLanguageId;
-            MovieHash = movieHash;
-            MovieByteSize = movieByteSize;
-        }
-
         public string SubLangaugeID { get; set; }
         public string MovieHash { get; set; }
         public long MovieByteSize { get; set; }
