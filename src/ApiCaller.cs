@@ -146,14 +146,14 @@ namespace SubChan
             ESubtitlesThread.ReportProgress(5);
             try
                 {
-                  var contMethodDoc = new HtmlWeb().Load(uri);
+                  var pageDoc = new HtmlWeb().Load(uri);
                   var uriParams = new List<string>();
 
                 // get uri params 
-                  var firstUriParam = contMethodDoc.GetElementbyId("link").GetAttributeValue("value", "n/a");
+                  var firstUriParam = pageDoc.GetElementbyId("link").GetAttributeValue("value", "n/a");
                   // A page without elements "link" or "id" makes GetElementbyId return null and
                   // ends in the catch.
-                  var secondUriParam = contMethodDoc.GetElementbyId("id").GetAttributeValue("value", "n/a");
+                  var secondUriParam = pageDoc.GetElementbyId("id").GetAttributeValue("value", "n/a");
                   
                 // add uri params to list
                 

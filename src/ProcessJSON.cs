@@ -26,11 +26,11 @@ namespace SubChan
 
     public class ProcessJSON
     {
-        private string _json;
+        private string _jsonPath;
         
         public ProcessJSON(string jsonPath)
         {
-            _json = jsonPath;
+            _jsonPath = jsonPath;
         }
 
         public RequestModel GetRequest()
@@ -42,15 +42,15 @@ namespace SubChan
                 // Only the file name without extension is used, as the resource key; the folder
                 // and extension of the given path are ignored. Shape read is a collection:
                 // item[0].request with url.raw, method, header and body.
-                dynamic stuff = JsonConvert.DeserializeObject(Properties.Resources.ResourceManager.GetString(Path.GetFileNameWithoutExtension(_json)));
+                dynamic template = JsonConvert.DeserializeObject(Properties.Resources.ResourceManager.GetString(Path.GetFileNameWithoutExtension(_jsonPath)));
 
                 RequestModel rm = new RequestModel();
-                rm.Uri = stuff.item[0].request.url.raw;
-                rm.Method = stuff.item[0].request.method;
+                rm.Uri = template.item[0].request.url.raw;
+                rm.Method = template.item[0].request.method;
                 rm.Headers = new List<Header>();
                 rm.Body = new List<Body>();
 
-                foreach (var x in stuff.item[0].request.header)
+                foreach (var x in template.item[0].request.header)
                 {
                     Header head = new Header();
                     head.Key = x.key;
@@ -60,9 +60,9 @@ namespace SubChan
 
                 // Form fields are filled only for "urlencoded" bodies; any other mode leaves Body
                 // as an empty list.
-                if(stuff.item[0].request.body.mode == "urlencoded")
+                if(template.item[0].request.body.mode == "urlencoded")
                 {
-                    foreach (var x in stuff.item[0].request.body.urlencoded)
+                    foreach (var x in template.item[0].request.body.urlencoded)
                     {
                         Body b = new Body();
                         b.Key = x.key;

@@ -100,10 +100,10 @@ namespace SubChan
             string[] dispositionParts = (disposition == null ? "" : disposition.ToString()).Split(new string[] { "filename=" }, StringSplitOptions.None);
             // Path.GetFileName strips any directory part of the server-supplied name, so the file
             // cannot be written outside the video's folder.
-            string returnString = dispositionParts.Length > 1 ? Path.GetFileName(dispositionParts[1].Split(';')[0].Trim(' ', '"')) : null;
+            string fileName = dispositionParts.Length > 1 ? Path.GetFileName(dispositionParts[1].Split(';')[0].Trim(' ', '"')) : null;
             // No usable file name means the response was not an attachment; the body, if any, is
             // saved to err.html in the working directory and progress still ends at 100.
-            if(string.IsNullOrEmpty(returnString) || returnString == "." || returnString == "..")
+            if(string.IsNullOrEmpty(fileName) || fileName == "." || fileName == "..")
             {
                 if (response.RawBytes != null)
                     File.WriteAllBytes("err.html", response.RawBytes);
@@ -111,7 +111,7 @@ namespace SubChan
                 return false;
             }
 
-            string physicalPath = Path.GetDirectoryName(path) + "\\" + returnString;
+            string physicalPath = Path.GetDirectoryName(path) + "\\" + fileName;
             SubSceneThread.ReportProgress(80);
             File.WriteAllBytes(physicalPath, response.RawBytes);
             SubSceneThread.ReportProgress(90);

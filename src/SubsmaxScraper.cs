@@ -45,21 +45,21 @@ namespace SubChan
 
             string Language = "english";
 
-            var HtmlWeb = new HtmlWeb();
+            var web = new HtmlWeb();
 
             // The address is the configured Uri, then the title, then "-english", for example Uri
             // + "the.matrix-english".
-            var HtmlDocument = HtmlWeb.Load(requestArgs.Uri+Uri.EscapeDataString(title)+"-"+Language);
+            var doc = web.Load(requestArgs.Uri+Uri.EscapeDataString(title)+"-"+Language);
 
             Dictionary<string, string> subs = new Dictionary<string, string>();
 
             try
             {
-                foreach (HtmlNode link in HtmlDocument.DocumentNode.SelectNodes("//div[contains(@class,'subs-result')]"))
+                foreach (HtmlNode result in doc.DocumentNode.SelectNodes("//div[contains(@class,'subs-result')]"))
                 {
                     // This takes the part of the element id after the first dash. An id without a
                     // dash throws and empties the whole result.
-                    string id = link.Id.Split('-')[1];
+                    string id = result.Id.Split('-')[1];
 
                     // The count is checked before adding, so the loop stops at exactly five
                     // entries.
@@ -70,26 +70,26 @@ namespace SubChan
 
                     // All whitespace is stripped from the CD-count cell, and only the exact text
                     // "1" passes.
-                    if(link.ChildNodes[3].InnerText.Replace("\n", "").Replace("\t","").Replace("\r","").Replace(" ","")=="1") // Check Single CD Subs
+                    if(result.ChildNodes[3].InnerText.Replace("\n", "").Replace("\t","").Replace("\r","").Replace(" ","")=="1") // Check Single CD Subs
                      {
                         try
                         {
 
                         // NextSibling also counts whitespace text nodes, so this walks a fixed
                         // number of nodes to reach the name row.
-                        HtmlNode itemPath = link.NextSibling.NextSibling.NextSibling.NextSibling.ChildNodes[1];
+                        HtmlNode nameRow = result.NextSibling.NextSibling.NextSibling.NextSibling.ChildNodes[1];
 
                         string subName = "";
-                        foreach (HtmlNode childNode in itemPath.ChildNodes.Skip(1)) 
+                        foreach (HtmlNode childNode in nameRow.ChildNodes.Skip(1)) 
                         {
                             subName += childNode.InnerText;
                         }
 
-                        string csUri = link.ChildNodes[5].ChildNodes[1].Attributes["href"].Value;
+                        string downloadLink = result.ChildNodes[5].ChildNodes[1].Attributes["href"].Value;
 
                         // A duplicate name makes Add throw. The inner catch drops that entry and
                         // the search goes on.
-                        subs.Add(subName, csUri);
+                        subs.Add(subName, downloadLink);
                         }
                         catch(Exception ex)
                         {
@@ -118,12 +118,12 @@ namespace SubChan
             var client = new RestClient(uri);
             var request = new RestRequest(Method.GET);
 
-            var bytes = client.Get(request);
+            var response = client.Get(request);
 
 
             SubsmaxThread.ReportProgress(60);
             //trick to get content disposition name
-            var contentDisposition = bytes.Headers.Where(i => i.Name == "Content-Disposition").Select(i => i.Value).SingleOrDefault();
+            var contentDisposition = response.Headers.Where(i => i.Name == "Content-Disposition").Select(i => i.Value).SingleOrDefault();
             // For "attachment; filename=\"abc.zip\"; size=1" the second part, cut at ';' and
             // unquoted, is "abc.zip". GetFileName then drops any directory part.
             var splittedArray = (contentDisposition == null ? "" : contentDisposition.ToString()).Split(new string[] { "filename=" }, StringSplitOptions.None);
@@ -134,8 +134,8 @@ namespace SubChan
             // working directory and the call reports failure.
             if (string.IsNullOrEmpty(fileName))
             {
-                if (bytes.RawBytes != null)
-                    System.IO.File.WriteAllBytes("err.html", bytes.RawBytes);
+                if (response.RawBytes != null)
+                    System.IO.File.WriteAllBytes("err.html", response.RawBytes);
                 SubsmaxThread.ReportProgress(100);
                 return false;
             }
@@ -144,7 +144,7 @@ namespace SubChan
 
             SubsmaxThread.ReportProgress(80);
 
-            System.IO.File.WriteAllBytes(filePath, bytes.RawBytes);
+            System.IO.File.WriteAllBytes(filePath, response.RawBytes);
 
             SubsmaxThread.ReportProgress(90);
             OSHanlder handler = new OSHanlder();
